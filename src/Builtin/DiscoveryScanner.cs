@@ -91,6 +91,62 @@ namespace DDSUtil.Builtin
         }
 
         /// <summary>
+        /// Scan each domain on a pool thread for scanTime milliseconds; returns once every domain
+        /// has completed. DiscoveredTopics must be set first.
+        /// </summary>
+        public void Scan(int[] domainIds, int scanTime)
+        {
+            foreach (int domainId in domainIds)
+            {
+                ThreadTask task = new ThreadTask(domainId);
+                lock (this)
+                {
+                    threads++;
+                }
+                ThreadPool.QueueUserWorkItem(delegate { this.ScanDomain(task, scanTime); });
+            }
+            lock (this)
+            {
+                while (threads > 0)
+                {
+                    Monitor.Wait(this);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Joins the task's domain with the peer hosts and keeps the topics that a DiscoveryMonitor
+        /// finds there in scanTime milliseconds.
+        /// </summary>
+        private void ScanDomain(ThreadTask task, int scanTime)
+        {
+            DomainParticipantFactory factory = DomainParticipantFactory.get_instance();
+            DomainParticipantQos qos = new DomainParticipantQos();
+            factory.get_default_participant_qos(qos);
+            List<string> peers = new List<string>();
+            foreach (string peer in peerHosts.Split('\n'))
+            {
+                if (peer.Trim().Length > 0)
+                {
+                    peers.Add(peer.Trim());
+                }
+            }
+            qos.discovery.initial_peers.ensure_length(peers.Count, peers.Count);
+            qos.discovery.initial_peers.from_array(peers.ToArray());
+
+            DomainParticipant participant = factory.create_participant(
+                task.domainId, qos, null, StatusMask.STATUS_MASK_NONE);
+            DiscoveryMonitor dm = new DiscoveryMonitor(participant, null);
+            dm.NewTopicDiscovered += dm_NewTopicDiscovered;
+            dm.Start();
+            Thread.Sleep(scanTime);
+            dm.Stop();
+            task.discoveredTopics = dm.GetAllDiscoveryTopics();
+            factory.delete_participant(participant);
+            DiscoveryCompleted(task);
+        }
+
+        /// <summary>
         /// Callback invoked by the DiscoveryMonitor when a new _unique_ topic appears 
         /// This callback chains the event to the TopicDiscovered event of this class
         /// </summary>
@@ -118,6 +174,7 @@ namespace DDSUtil.Builtin
                 // be set through DiscoveredTopics first or AddCollection receives null.
                 threads--;
                 Util.AddCollection<DiscoveredTopic>(this.result, task.discoveredTopics);  // add to results
+                Monitor.PulseAll(this);
             }
         }
     }

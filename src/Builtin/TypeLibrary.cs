@@ -163,9 +163,9 @@ namespace DDSUtil.Builtin
                     // This checks if the file is relative or absolute
                     if (!Path.IsPathRooted(tmpPath))
                     {
-                        // A relative include is joined to the including file's folder with a
-                        // backslash, so nested relative includes resolve against their own folder.
-                        tmpPath = currentPath + "\\" + tmpPath;
+                        // A relative include is joined to the including file's folder with the
+                        // platform's separator.
+                        tmpPath = Path.Combine(currentPath, tmpPath);
                         resolvedPath = currentPath;
                     }
                     else
