@@ -123,16 +123,11 @@ namespace DDSUtil.Builtin
             DomainParticipantFactory factory = DomainParticipantFactory.get_instance();
             DomainParticipantQos qos = new DomainParticipantQos();
             factory.get_default_participant_qos(qos);
-            List<string> peers = new List<string>();
-            foreach (string peer in peerHosts.Split('\n'))
-            {
-                if (peer.Trim().Length > 0)
-                {
-                    peers.Add(peer.Trim());
-                }
-            }
-            qos.discovery.initial_peers.ensure_length(peers.Count, peers.Count);
-            qos.discovery.initial_peers.from_array(peers.ToArray());
+            // one peer host a line, blank lines skipped
+            string[] peers = peerHosts.Split('\n',
+                System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries);
+            qos.discovery.initial_peers.ensure_length(peers.Length, peers.Length);
+            qos.discovery.initial_peers.from_array(peers);
 
             DomainParticipant participant = factory.create_participant(
                 task.domainId, qos, null, StatusMask.STATUS_MASK_NONE);
