@@ -289,7 +289,7 @@ namespace DDS
                 foreach (XmlNode node in doc.DocumentElement.ChildNodes)
                 {
                     XmlElement element = node as XmlElement;
-                    if (element != null && element.Name != "include" && element.GetAttribute("name") == name)
+                    if (element != null && element.GetAttribute("name") == name)
                     {
                         tc = this.build(element);
                         this.built[name] = tc;
