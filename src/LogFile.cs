@@ -106,18 +106,20 @@ namespace DDSUtil
         }
 
         /// <summary>
-        /// Written at error level whenever logging is on at all, outside the lock and without a
+        /// Written at error level whenever logging is on at all, under the lock and without a
         /// flush.
         /// </summary>
         static public void WriteException(string txt, Exception ex)
         {
             try {
                 if (_theVerbosity > VERBOSITY_NONE && _theTextWriter != null) {
-                    string header;
-                    header = VerbosityToString(VERBOSITY_ERROR) +
-                        " [" + DateTime.Now + "] ";
-                    _theTextWriter.WriteLine(header + txt);
-                    _theTextWriter.WriteLine(ex.StackTrace);
+                    lock (_theMutex) {
+                        string header;
+                        header = VerbosityToString(VERBOSITY_ERROR) +
+                            " [" + DateTime.Now + "] ";
+                        _theTextWriter.WriteLine(header + txt);
+                        _theTextWriter.WriteLine(ex.StackTrace);
+                    }
                 }
             }
             catch (Exception) {
@@ -129,6 +131,7 @@ namespace DDSUtil
         {
             if (_theTextWriter != null) {
                 _theTextWriter.Close();
+                _theTextWriter = null;
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using DDS;
 using DDSUtil.Builtin;
 using Xunit;
@@ -51,10 +52,13 @@ public class DiscoveryTests
         DomainParticipant other = Join(1);
         Publish(other, "PointTopic", "Point");
         Publish(other, "TextTopic", "Text");
+        // A writer whose type has no name fails the batch after the two topics; the thread ends
+        // but must let go of the lock that Stop and the queries take.
+        other.create_datawriter(other.create_topic("NamelessTopic", null, Files.Type(Types, "Point")));
         SemaphoreSlim topics = new SemaphoreSlim(0);
         DiscoveryMonitor monitor = Watch(1, null, topics);
         Await(topics, 2);
-        monitor.Stop();
+        Assert.True(Task.Run(monitor.Stop).Wait(TimeSpan.FromSeconds(20)));
 
         Assert.Equal(new[] { "PointTopic", "TextTopic" },
             monitor.GetAllDiscoveryTopics().Select(t => t.TopicName).OrderBy(n => n));

@@ -34,15 +34,17 @@ public class TypeTests
     public void TypeLibraryLoadsTopLevelTypesThroughNestedIncludes()
     {
         string folder = Files.Folder();
-        Files.Write(folder, "a.xml", "<types><include file=\"common.xml\"/>" +
+        Files.Write(folder, "a.xml", "<types><include file=\"sub/common.xml\"/>" +
             "<struct name=\"Top\"><member name=\"inner\" type=\"nonBasic\" nonBasicTypeName=\"Inner\"/></struct>" +
             "<struct name=\"Open\"><member name=\"s\" type=\"string\" stringMaxLength=\"-1\"/></struct>" +
             "<union name=\"Twice\"><discriminator type=\"long\"/>" +
             "<case><caseDiscriminator value=\"1\"/><member name=\"a\" type=\"long\"/></case></union></types>");
         Files.Write(folder, "b.xml", "<types><struct name=\"Twice\"><member name=\"b\" type=\"long\"/></struct></types>");
-        Files.Write(folder, "common.xml", "<types><include file=\"base.xml\"/><struct name=\"Inner\" topLevel=\"false\">" +
+        // The included file's own includes resolve against its folder.
+        Directory.CreateDirectory(Path.Combine(folder, "sub"));
+        Files.Write(folder, "sub/common.xml", "<types><include file=\"base.xml\"/><struct name=\"Inner\" topLevel=\"false\">" +
             "<member name=\"b\" type=\"nonBasic\" nonBasicTypeName=\"Base\"/></struct></types>");
-        Files.Write(folder, "base.xml", "<types><typedef name=\"Base\" type=\"short\"/></types>");
+        Files.Write(folder, "sub/base.xml", "<types><typedef name=\"Base\" type=\"short\"/></types>");
         string log = Path.Combine(Files.Folder(), "log.txt");
         LogFile.Init(log, LogFile.VERBOSITY_ERROR, true);
         TypeLibrary library = new TypeLibrary(folder);

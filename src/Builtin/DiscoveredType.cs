@@ -56,9 +56,12 @@ namespace DDSUtil.Builtin
             if (discoveredTopics.ContainsKey(topic))
             {
                 // For a topic already known, the clone is only added to the type codes and null is
-                // returned. A null tc here is not checked as it is for new topics.
+                // returned; a null clone, as for new topics, is not stored.
                 TypeCode activeTypeCode = TypeCodeFactory.instance.clone_tc(tc);
-                AddTypeCode(activeTypeCode);
+                if (activeTypeCode != null)
+                {
+                    AddTypeCode(activeTypeCode);
+                }
             }
             else
             {

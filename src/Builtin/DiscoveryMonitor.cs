@@ -155,16 +155,16 @@ namespace DDSUtil.Builtin
             // attach a status condition for all readers to this waitset 
             // </comment> 
             StatusCondition pubStatusCondition = this.pubBuiltinReader.statuscondition;
-            // All statuses are enabled, so any status change on a builtin reader wakes the
-            // waitset, not only data arrival; ReadNewData then tolerates an empty take through
-            // Retcode_NoData.
-            pubStatusCondition.enabled_statuses = StatusMask.STATUS_MASK_ALL;
+            // Only data available is enabled: the loop takes data and resets no other status, so
+            // another enabled status would keep the waitset triggered. ReadNewData still tolerates
+            // an empty take through Retcode_NoData.
+            pubStatusCondition.enabled_statuses = StatusMask.DATA_AVAILABLE_STATUS;
             this.waitSet.attach_condition(pubStatusCondition);
             StatusCondition subStatusCondition = this.subBuiltinReader.statuscondition;
-            subStatusCondition.enabled_statuses = StatusMask.STATUS_MASK_ALL;
+            subStatusCondition.enabled_statuses = StatusMask.DATA_AVAILABLE_STATUS;
             this.waitSet.attach_condition(subStatusCondition);
             StatusCondition partStatusCondition = this.partBuiltinReader.statuscondition;
-            partStatusCondition.enabled_statuses = StatusMask.STATUS_MASK_ALL;
+            partStatusCondition.enabled_statuses = StatusMask.DATA_AVAILABLE_STATUS;
             this.waitSet.attach_condition(partStatusCondition);
 
             // Set before the thread starts so the loop does not see a false value and exit
@@ -223,8 +223,15 @@ namespace DDSUtil.Builtin
                 waitTime.nanosec = 0;
 
                 // The first wait happens outside the lock, so FindTopic and other callers are not
-                // blocked while the thread is idle.
-                this.waitSet.wait(condSeq, waitTime);
+                // blocked while the thread is idle; a timeout leaves condSeq empty and the loop
+                // waits again.
+                try
+                {
+                    this.waitSet.wait(condSeq, waitTime);
+                }
+                catch (Retcode_Timeout)
+                {
+                }
 
                 // The lock is held while the returned conditions are processed, which keeps the
                 // type tables consistent for readers that take the same lock.
@@ -268,7 +275,12 @@ namespace DDSUtil.Builtin
             catch (System.Exception ex)
             {
                 // Any other exception ends the thread after logging it; monitoring stops until
-                // Stop and Start are called again.
+                // Stop and Start are called again. The lock is released, so they and the queries
+                // do not block.
+                if (System.Threading.Monitor.IsEntered(this.threadAwakeLock))
+                {
+                    System.Threading.Monitor.Exit(this.threadAwakeLock);
+                }
                 LogFile.WriteException("Critical EXCEPTION in DiscoveryMonitor thread: ", ex);
             }
         }
@@ -339,8 +351,11 @@ namespace DDSUtil.Builtin
                     for (int i = 0; i < dataSeq.length; ++i)
                     {
                         // Participant samples only feed the instance table; participants carry no
-                        // type or topic to record.
-                        this.UpdateInstanceTable(dataSeq.get_at(i), infoSeq.get_at(i));
+                        // type or topic to record. The sample is copied, as its SampleInfo is,
+                        // because the original belongs to the loaned sequence.
+                        ParticipantBuiltinTopicData data = new ParticipantBuiltinTopicData();
+                        data.copy_from(dataSeq.get_at(i));
+                        this.UpdateInstanceTable(data, infoSeq.get_at(i));
                     }
                     // The loan is returned only on success; an exception thrown by take other than
                     // NoData propagates to the Loop handler.
@@ -371,8 +386,9 @@ namespace DDSUtil.Builtin
 
                     for (int i = 0; i < dataSeq.length; ++i)
                     {
-                        PublicationBuiltinTopicData data = 
-                            (PublicationBuiltinTopicData)dataSeq.get_at(i);
+                        // Copied out of the loaned sequence, which is returned after the batch.
+                        PublicationBuiltinTopicData data = new PublicationBuiltinTopicData();
+                        data.copy_from(dataSeq.get_at(i));
                         SampleInfo info = infoSeq.get_at(i);
 
                         this.UpdateInstanceTable(data, info);
@@ -408,8 +424,8 @@ namespace DDSUtil.Builtin
                         InstanceStateKind.ANY_INSTANCE_STATE);
                     for (int i = 0; i < dataSeq.length; ++i)
                     {
-                        SubscriptionBuiltinTopicData data = 
-                            (SubscriptionBuiltinTopicData)dataSeq.get_at(i);
+                        SubscriptionBuiltinTopicData data = new SubscriptionBuiltinTopicData();
+                        data.copy_from(dataSeq.get_at(i));
                         SampleInfo info = infoSeq.get_at(i);
                         this.UpdateInstanceTable(data, info);
 

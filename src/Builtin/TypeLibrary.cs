@@ -164,9 +164,9 @@ namespace DDSUtil.Builtin
                     if (!Path.IsPathRooted(tmpPath))
                     {
                         // A relative include is joined to the including file's folder with the
-                        // platform's separator.
+                        // platform's separator, and its own folder resolves its nested includes.
                         tmpPath = Path.Combine(currentPath, tmpPath);
-                        resolvedPath = currentPath;
+                        resolvedPath = Path.GetDirectoryName(tmpPath);
                     }
                     else
                     {

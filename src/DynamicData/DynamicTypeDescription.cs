@@ -147,9 +147,9 @@ namespace DDSUtil.DynamicData
                         members.AddLast(fd);
                         AddSequenceMembers(combined_name, member_tc, members,
                             member_is_key && parentIsKey, 0);
-                        // An unbounded sequence adds only its placeholder element, which ends up
-                        // last, so the flag is copied onto the "#length" entry too.
-                        if (members.Last.Value.IsUnbounded) {
+                        // An unbounded sequence adds only its placeholder element, so its
+                        // "#length" entry is flagged too; a bounded one's is not.
+                        if (member_tc.length() == 2147483647u) {
                             fd.IsUnbounded = true;
                         }
                         continue;

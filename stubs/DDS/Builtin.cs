@@ -105,6 +105,12 @@ namespace DDS
 
     public class ParticipantBuiltinTopicData
     {
+        /// <summary>
+        /// The stand-in's participant samples carry no fields, so there is nothing to copy.
+        /// </summary>
+        public void copy_from(ParticipantBuiltinTopicData other)
+        {
+        }
     }
 
     /// <summary>
@@ -115,6 +121,13 @@ namespace DDS
         public string topic_name;
         public string type_name;
         public TypeCode type_code;
+
+        public void copy_from(EndpointBuiltinTopicData other)
+        {
+            this.topic_name = other.topic_name;
+            this.type_name = other.type_name;
+            this.type_code = TypeCode.clone(other.type_code);
+        }
     }
 
     public class PublicationBuiltinTopicData : EndpointBuiltinTopicData
