@@ -122,11 +122,14 @@ namespace DDS
         public string type_name;
         public TypeCode type_code;
 
+        /// <summary>
+        /// The type code is shared, not cloned: the stand-in's type codes cannot be changed.
+        /// </summary>
         public void copy_from(EndpointBuiltinTopicData other)
         {
             this.topic_name = other.topic_name;
             this.type_name = other.type_name;
-            this.type_code = TypeCode.clone(other.type_code);
+            this.type_code = other.type_code;
         }
     }
 
