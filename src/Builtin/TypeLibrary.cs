@@ -36,7 +36,7 @@ namespace DDSUtil.Builtin
             }
             else
             {
-                LogFile.WriteLine("Type library directory not found: " + typeLibraryFolder.ToString(), 1);
+                LogFile.WriteLine("Type library directory not found: " + typeLibraryFolder, LogFile.VERBOSITY_ERROR);
             }
         }
 
@@ -69,14 +69,14 @@ namespace DDSUtil.Builtin
         {
             TypeCodeFactory factory = TypeCodeFactory.instance;
             String tcName = typeNode.Attributes["name"].Value;
-            LogFile.WriteLine("Parsing XML type: " + tcName, 3);
+            LogFile.WriteLine("Parsing XML type: " + tcName, LogFile.VERBOSITY_INFO);
             // check if the type is a top level type
             XmlNode topLevel = typeNode.Attributes["topLevel"];
             // Only an explicit "0" or "false" discards the type; a missing attribute or any other
             // value counts as top level.
             if (topLevel != null && (topLevel.Value.Equals("0") || topLevel.Value=="false"))
             {
-                LogFile.WriteLine("Discarding XML type: " + tcName, 4);
+                LogFile.WriteLine("Discarding XML type: " + tcName, LogFile.VERBOSITY_DEBUG);
                 return;
             }
 
@@ -106,7 +106,7 @@ namespace DDSUtil.Builtin
                 {
                     if (f.IsUnbounded)
                     {
-                        LogFile.WriteLine("Cannot add XML type: " + tcName + "; type is unbounded", 2);
+                        LogFile.WriteLine("Cannot add XML type: " + tcName + "; type is unbounded", LogFile.VERBOSITY_WARNING);
                         unboundedType = true;
                         break;
                     }
@@ -120,12 +120,12 @@ namespace DDSUtil.Builtin
                 }
                 else
                 {
-                    LogFile.WriteLine("Will not overwrite already existing XML type: " + tcName, 2);
+                    LogFile.WriteLine("Will not overwrite already existing XML type: " + tcName, LogFile.VERBOSITY_WARNING);
                 }
             }
             else
             {
-                LogFile.WriteLine("Cannot parse XML type: " + tcName, 2);
+                LogFile.WriteLine("Cannot parse XML type: " + tcName, LogFile.VERBOSITY_WARNING);
             }
         }
 
