@@ -149,7 +149,7 @@ namespace DDSUtil.DynamicData
                             member_is_key && parentIsKey, 0);
                         // An unbounded sequence adds only its placeholder element, so its
                         // "#length" entry is flagged too; a bounded one's is not.
-                        if (member_tc.length() == 2147483647u) {
+                        if (member_tc.length() == Int32.MaxValue) {
                             fd.IsUnbounded = true;
                         }
                         continue;
@@ -165,7 +165,7 @@ namespace DDSUtil.DynamicData
                     if (member_kind == TCKind.TK_STRING || member_kind == TCKind.TK_WSTRING)
                     {
                         members.AddLast(new FieldDescription(combined_name, member_kind.ToString(),
-                                member_is_key && parentIsKey, member_tc.length() >= 2147483647u));
+                                member_is_key && parentIsKey, member_tc.length() >= Int32.MaxValue));
                     }
                     else
                     {
@@ -176,7 +176,7 @@ namespace DDSUtil.DynamicData
             }
             else if (tcKind == TCKind.TK_STRING || tcKind == TCKind.TK_WSTRING)
             {
-                members.AddLast(new FieldDescription(parent, tc.kind().ToString(), parentIsKey, tc.length() >= 2147483647u));
+                members.AddLast(new FieldDescription(parent, tc.kind().ToString(), parentIsKey, tc.length() >= Int32.MaxValue));
             }
             else
             {
@@ -204,7 +204,7 @@ namespace DDSUtil.DynamicData
                 ub = memberTc.length();
                 // An unbounded sequence gets one "{unbounded}" placeholder instead of being
                 // expanded, and it is never a key.
-                if (ub == 2147483647u)
+                if (ub == Int32.MaxValue)
                 {
                     String combined_name = name + ".{unbounded}";
                     members.AddLast(new FieldDescription(combined_name, tc_kind.ToString(), false, true));
