@@ -32,7 +32,7 @@ namespace DDSUtil
             StringBuilder temp = new StringBuilder(255);
             // Values longer than 254 characters are truncated, and a missing key reads as an empty
             // string.
-            int i = GetPrivateProfileString(Section, Key, "", temp, 255, this.path);
+            GetPrivateProfileString(Section, Key, "", temp, 255, this.path);
             return temp.ToString();
         }
     }

@@ -57,10 +57,10 @@ namespace DDSUtil.Builtin
             {
                 // For a topic already known, the clone is only added to the type codes and null is
                 // returned; a null clone, as for new topics, is not stored.
-                TypeCode activeTypeCode = TypeCodeFactory.instance.clone_tc(tc);
-                if (activeTypeCode != null)
+                TypeCode clonedTypeCode = TypeCodeFactory.instance.clone_tc(tc);
+                if (clonedTypeCode != null)
                 {
-                    AddTypeCode(activeTypeCode);
+                    AddTypeCode(clonedTypeCode);
                 }
             }
             else
