@@ -154,24 +154,24 @@ namespace DDSUtil.Builtin
 
             foreach (XmlNode node in includeNodes)
             {
-                String tmpPath = ProcessIncludeNode(node);
+                String includePath = ProcessIncludeNode(node);
 
-                if (tmpPath != null)
+                if (includePath != null)
                 {
                     String resolvedPath;
 
                     // This checks if the file is relative or absolute
-                    if (!Path.IsPathRooted(tmpPath))
+                    if (!Path.IsPathRooted(includePath))
                     {
                         // A relative include is joined to the including file's folder with the
                         // platform's separator, and its own folder resolves its nested includes.
-                        tmpPath = Path.Combine(currentPath, tmpPath);
-                        resolvedPath = Path.GetDirectoryName(tmpPath);
+                        includePath = Path.Combine(currentPath, includePath);
+                        resolvedPath = Path.GetDirectoryName(includePath);
                     }
                     else
                     {
                         Regex regex = new Regex(@"([a-zA-Z]:[\\|\/][\\\S|*\S| |\/\S]*[\\|\/])([\S ]*.xml)");
-                        Match match = regex.Match(tmpPath);
+                        Match match = regex.Match(includePath);
                         // The first group is the folder part of a drive-letter path ending in
                         // .xml; if the pattern does not match, an empty string is added as the
                         // folder.
@@ -182,10 +182,10 @@ namespace DDSUtil.Builtin
 
                     // A file is recursed into only once per walk, which keeps cyclic includes from
                     // looping.
-                    if (!processedFiles.Contains(tmpPath))
+                    if (!processedFiles.Contains(includePath))
                     {
-                        processedFiles.Add(tmpPath);
-                        includes.UnionWith(ParseIncludes(resolvedPath, tmpPath, processedFiles));
+                        processedFiles.Add(includePath);
+                        includes.UnionWith(ParseIncludes(resolvedPath, includePath, processedFiles));
                     }
                 }
             }

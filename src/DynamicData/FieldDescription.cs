@@ -67,22 +67,22 @@ namespace DDSUtil.DynamicData
         /// </summary>
         public ICollection<String> SplitStructAndArrayFields()
         {
-            String[] tmp = SplitStructFields();
+            String[] segments = SplitStructFields();
             LinkedList<String> retVal = new LinkedList<string>();
 
-            foreach (String s in tmp)
+            foreach (String s in segments)
             {
-                String[] tmp2 = s.Split('[');
-                if (tmp2.Length > 1)
+                String[] parts = s.Split('[');
+                if (parts.Length > 1)
                 {
-                    retVal.AddLast(tmp2[0]);
+                    retVal.AddLast(parts[0]);
                 }
                 else
                 {
-                    tmp2 = s.Split('#');
-                    if (tmp2.Length > 1)
+                    parts = s.Split('#');
+                    if (parts.Length > 1)
                     {
-                        retVal.AddLast(tmp2[0]);
+                        retVal.AddLast(parts[0]);
                     }
                 }
                 retVal.AddLast(s);
